@@ -3,6 +3,7 @@ namespace RENBEMEX.Components.Common
 	/// <summary>
 	/// Summary description for MessageWrapper.
 	/// </summary>
+	[System.Serializable]
 	public class MessageWrapper
 	{
 		public byte[] message=null;
